@@ -14,6 +14,7 @@ namespace midaLio
         InvalidProduct = 3,
         LicenceExpired = 4,
         LicenceRevoked = 5,
-        NoContact = 6
+        NoContact = 6,
+        EvaluationLicence = 7
     }
 }

@@ -202,7 +202,7 @@ namespace midaLio
                     services.Add("_nanoleafapi._tcp.local");
                     // The byte array is computed once here. The timer and manual sends reuse it
                     // unchanged for the life of the process.
-                    request = BuildQuery(services.ToArray()).f();
+                    request = BuildQuery(services.ToArray()).GetBytes();
 
                     Log("Initialise", "Initialising...", Array.Empty<object>());
 
@@ -314,16 +314,16 @@ namespace midaLio
                     DnsPacket packet = new DnsPacket();
                     // Receives the shared incoming buffer and the byte count. When it returns
                     // false, the datagram is dropped and the sender's address is logged.
-                    if (packet.f(server.IncomingDataBuffer, (ushort)length))
+                    if (packet.Parse(server.IncomingDataBuffer, (ushort)length))
                     {
-                        List<string> names = packet.f("_nanoleafapi._tcp.local");
+                        List<string> names = packet.GetInstanceNames("_nanoleafapi._tcp.local");
                         // Only names[0] is used, so at most one DiscoveredService is raised per
-                        // datagram. A null or empty list, or a false result from je, raises
+                        // datagram. A null or empty list, or a false result from HasService, raises
                         // nothing.
-                        if (names != null && names.Count > 0 && packet.je(names[0]))
+                        if (names != null && names.Count > 0 && packet.HasService(names[0]))
                         {
                             DiscoveredService service = new DiscoveredService(names[0]);
-                            service.SetAddress(packet.jf(names[0]));
+                            service.SetAddress(packet.GetServiceAddress(names[0]));
                             // When the packet yields no address for the name, the datagram's
                             // sender address is parsed from its text form and used instead.
                             if (service.GetAddress() == null)
@@ -331,8 +331,8 @@ namespace midaLio
                                 service.SetAddress(IPAddress.Parse(server.IPAddressLastMessageReceivedFrom));
                             }
 
-                            service.SetPort(packet.jg(names[0]));
-                            service.SetTextRecords(packet.jh(names[0]));
+                            service.SetPort(packet.GetServicePort(names[0]));
+                            service.SetTextRecords(packet.GetTextRecords(names[0]));
 
                             // Try and trap subscriber exceptions
                             try
@@ -384,7 +384,7 @@ namespace midaLio
             foreach (string name in names)
             {
                 // Adds one entry per service name, in array order.
-                packet.v.Add(new DnsRecord(DnsPacket.ji(name)));
+                packet.Questions.Add(new DnsRecord(DnsPacket.EncodeName(name)));
             }
 
             // Options
@@ -397,7 +397,7 @@ namespace midaLio
             System.Array.Copy(MdnsServer.macAddress, 0, data, 2, 6);
             // The payload is wrapped as option code 4 inside an OptRecord built with a null name.
             options.Records.Add(new EdnsOption(4, data));
-            packet.T.Add(options);
+            packet.AdditionalRecords.Add(options);
 
             return packet;
         }

@@ -92,6 +92,17 @@ namespace midaLio
         public bool HasAccessToken() => this.accessToken != null;
 
         /// <summary>
+        /// Points a cloud URL at the scheme and host that NANOLEAF_CLOUD_URL names, where it is set.
+        /// </summary>
+        /// <param name="url">Cloud URL.</param>
+        /// <returns>URL to send the request to.</returns>
+        private static string CloudUrl(string url)
+        {
+            string cloud = Environment.GetEnvironmentVariable("NANOLEAF_CLOUD_URL");
+            return string.IsNullOrEmpty(cloud) ? url : cloud.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
+
+        /// <summary>
         /// Handles a POST request.
         /// </summary>
         /// <param name="url">Request path.</param>
@@ -133,7 +144,7 @@ namespace midaLio
                 // ConfigureAwait(false) lets the continuation run on a pool thread. This matters
                 // because both callers block on .Result, and resuming on a captured context could
                 // deadlock them.
-                var response = await client.PostAsync(url, content).ConfigureAwait(continueOnCapturedContext: false);
+                var response = await client.PostAsync(CloudUrl(url), content).ConfigureAwait(continueOnCapturedContext: false);
                 if (response == null)
                 {
                     this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Server is unreachable", Array.Empty<object>());
@@ -173,9 +184,9 @@ namespace midaLio
                 string response = this.PostRequestAsync("https://my.nanoleaf.me/api/v2/partner/token", "{\"username\":" + JsonConvert.ToString(this.username) + ", \"password\":" + JsonConvert.ToString(this.password) + ", \"client_id\":" + JsonConvert.ToString(this.clientId) + ", \"client_secret\":" + JsonConvert.ToString(this.clientSecret) + "}", false).Result;
                 if (response != null)
                 {
-                    // The reply's f value becomes the access token. A null response leaves any
+                    // The reply's access token becomes the access token. A null response leaves any
                     // earlier token in place.
-                    this.accessToken = JsonConvert.DeserializeObject<TokenResponse>(response).f;
+                    this.accessToken = JsonConvert.DeserializeObject<TokenResponse>(response).AccessToken;
                 }
                 else
                 {
@@ -201,11 +212,11 @@ namespace midaLio
                 string response = this.PostRequestAsync("https://integrations.nanoleaf.me/api/v1/crestron/intents", "{\"requestId\": \"" + Guid.NewGuid().ToString() + "\", \"inputs\": [{\"intent\": \"action.devices.SYNC\"}]}", true).Result;
                 if (response != null)
                 {
-                    SyncResponse sync = JsonConvert.DeserializeObject<SyncResponse>(response);
+                    SyncReply sync = JsonConvert.DeserializeObject<SyncReply>(response);
                     List<LocalConnection> connections = new List<LocalConnection>();
                     // An empty device list returns null rather than an empty list, the same value
                     // a failed request gives.
-                    if (sync.R.R.Length == 0)
+                    if (sync.Payload.Devices.Length == 0)
                     {
                         this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "No devices found for the given Nanoleaf account.", Array.Empty<object>());
                         return null;
@@ -214,17 +225,17 @@ namespace midaLio
                     // Each device needs at least one other-device id, a name object and custom
                     // data. If any is missing, the exception is caught below and the whole call
                     // returns null, discarding devices already mapped.
-                    foreach (SyncDevice device in sync.R.R)
+                    foreach (SyncDevice device in sync.Payload.Devices)
                     {
                         LocalConnection connection = new LocalConnection();
-                        connection.f(device.OtherDeviceIds[0].DeviceId);
-                        connection.R(device.Name.R);
-                        connection.L(device.CustomData.IpAddress);
+                        connection.SetId(device.OtherDeviceIds[0].DeviceId);
+                        connection.SetName(device.Name.Name);
+                        connection.SetAddress(device.CustomData.IpAddress);
                         // The same fixed value 16021 is passed for every device, whatever the
                         // cloud reports; the other values come from each device's reply data.
-                        connection.f(16021);
-                        connection.u(device.CustomData.OpenApiAuthToken);
-                        connection.M(device.CustomData.MacAddress);
+                        connection.SetPort(16021);
+                        connection.SetToken(device.CustomData.OpenApiAuthToken);
+                        connection.SetMacAddress(device.CustomData.MacAddress);
                         connections.Add(connection);
                     }
 

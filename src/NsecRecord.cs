@@ -23,8 +23,8 @@ namespace midaLio
         /// <param name="types">Types available.</param>
         public NsecRecord(byte[] name, DnsRecordType[] types) : base(name)
         {
-            this.R = DnsRecordType.RR_NSEC;
-            this.L = 0x8001;
+            this.RecordType = DnsRecordType.RR_NSEC;
+            this.RecordClass = 0x8001;
             byte highest = 0;
             if (types != null)
             {

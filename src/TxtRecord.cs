@@ -22,9 +22,9 @@ namespace midaLio
         /// <param name="name">Name of resource record.</param>
         public TxtRecord(byte[] name) : base(name)
         {
-            this.R = DnsRecordType.RR_TXT;
-            this.L = 0x8001;
-            this.M = 4500;
+            this.RecordType = DnsRecordType.RR_TXT;
+            this.RecordClass = 0x8001;
+            this.Ttl = 4500;
             // SetEntry writes through the indexer, so setting the same key twice replaces the
             // earlier value instead of throwing.
             this.entries = new Dictionary<string, string>();
