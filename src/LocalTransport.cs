@@ -3,8 +3,9 @@
  * ApiRequest and sends it on a Crestron worker thread. GetPanelInfo instead blocks on the caller's
  * thread. StartWatching sets monitoringChanges and opens a long-lived event stream on a worker
  * thread, and each id:/data: line pair becomes calls on the public delegate fields. When the
- * stream throws, ConnectionChanged(false) is raised and a one-shot timer reopens it after a delay
- * that grows 10 s per failure up to 60 s; a successful open resets that delay to zero.
+ * stream throws or the panel ends it, ConnectionChanged(false) is raised and a one-shot timer
+ * reopens it after a delay that grows 10 s per failure up to 60 s; a successful open resets that
+ * delay to zero.
  */
 using Crestron.SimplSharp;
 using Newtonsoft.Json;
@@ -293,7 +294,7 @@ namespace midaLio
             ApiRequest request = new ApiRequest();
             // Effects go to the /effects endpoint rather than /state.
             request.SetPath("/api/v1/" + shapeToken + "/effects");
-            request.SetContent("{\"select\":\"" + effectName + "\"}");
+            request.SetContent("{\"select\":" + JsonConvert.ToString(effectName) + "}");
             request.SetResponseCallback(null);
             request.SetRequestAction(HttpMethod.Put);
             SendRequestAsync(request);
@@ -351,6 +352,10 @@ namespace midaLio
                             DeserializeJsonEvents(text.Replace("data:", "").Trim(), id);
                         }
                     }
+
+                    // The panel ended the stream, for example on a restart: the catch block raises
+                    // the connection-lost event and arms the reconnect.
+                    throw new IOException("The panel closed the event stream");
                 }
             }
             catch (Exception ex)
@@ -438,7 +443,7 @@ namespace midaLio
                                         case "ct":
                                             ColorModeReset?.Invoke();
                                             HueChanged?.Invoke(0.0);
-                                            SaturationChanged(0.0);
+                                            SaturationChanged?.Invoke(0.0);
                                             break;
                                         case "effect":
                                             ColorTemperatureChanged?.Invoke(0L);

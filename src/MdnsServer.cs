@@ -225,6 +225,8 @@ namespace midaLio
                     SocketErrorCodes result = udpServer.ReceiveDataAsync(new UDPServerReceiveCallback(OnDataReceived));
                     if (result != SocketErrorCodes.SOCKET_OK && result != SocketErrorCodes.SOCKET_OPERATION_PENDING)
                     {
+                        // Releases the socket and its port, so a later call can bind them again.
+                        udpServer.DisableUDPServer();
                         throw new SocketException("Unable to continue with Nanoleaf MDNS Listener - " + result.ToString());
                     }
 

@@ -89,6 +89,8 @@ namespace Zenvatix.SimplSharp.Nanoleaf.Tests
             this.events.Flush();
         }
 
+        public void EndEvents() => this.events.Close();
+
         public void Dispose() => this.listener.Close();
 
         private void Serve()

@@ -63,6 +63,8 @@ namespace Zenvatix.SimplSharp.Nanoleaf.Tests
             };
             Assert.Equal(expected, expected.Select(_ => feedback.Take()));
 
+            panel.EndEvents();
+            Assert.Equal("connected False", Feedback.Take(feedback));
             transport.StopWatching();
             Assert.Equal("connected False", feedback.Take());
         }

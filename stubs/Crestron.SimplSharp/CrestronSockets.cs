@@ -54,6 +54,12 @@ namespace Crestron.SimplSharp.CrestronSockets
             return SocketErrorCodes.SOCKET_OK;
         }
 
+        public SocketErrorCodes DisableUDPServer()
+        {
+            this.socket.Close();
+            return SocketErrorCodes.SOCKET_OK;
+        }
+
         /// <summary>
         /// Waits for one datagram, copies it into IncomingDataBuffer, then calls back with its
         /// length; a failed receive calls back with zero.
