@@ -418,13 +418,13 @@ namespace midaLio
                                     PowerChanged?.Invoke(GetBool(e.Value));
                                     break;
                                 case 2:
-                                    BrightnessChanged?.Invoke((double)GetInt(e.Value) / 100.0);
+                                    BrightnessChanged?.Invoke(GetInt(e.Value) / 100.0);
                                     break;
                                 case 3:
-                                    HueChanged?.Invoke((double)GetInt(e.Value) / 360.0);
+                                    HueChanged?.Invoke(GetInt(e.Value) / 360.0);
                                     break;
                                 case 4:
-                                    SaturationChanged?.Invoke((double)GetInt(e.Value) / 100.0);
+                                    SaturationChanged?.Invoke(GetInt(e.Value) / 100.0);
                                     break;
                                 case 5:
                                     ColorTemperatureChanged?.Invoke(GetInt(e.Value));
@@ -465,8 +465,8 @@ namespace midaLio
                             // OrderBy is stable, so the rest keep their order.
                             AttributeEvent[] array = (from x in events.Cast<AttributeEvent>()
                                                       orderby x.Attr == 2 descending
-                                                      select x).ToArray<AttributeEvent>();
-                            foreach (AttributeEvent e in array.Cast<AttributeEvent>())
+                                                      select x).ToArray();
+                            foreach (AttributeEvent e in array)
                             {
                                 switch (e.Attr)
                                 {
