@@ -334,22 +334,22 @@ namespace midaLio
                     ResetTimer();
 
                     StreamReader streamReader = new StreamReader(stream);
-                    string text;
+                    string line;
                     // The id persists across lines: an "id:" line sets the type for the data lines
                     // that follow, and data lines seen before any id are skipped. For example,
                     // "id: 1" then "data: {...}" calls DeserializeJsonEvents(json, 1).
                     int id = -1;
-                    while ((text = streamReader.ReadLine()) != null)
+                    while ((line = streamReader.ReadLine()) != null)
                     {
-                        if (text.StartsWith("id:"))
+                        if (line.StartsWith("id:"))
                         {
                             // A non-numeric id throws, which ends the whole stream through the
                             // catch block.
-                            id = int.Parse(text.Replace("id:", "").Trim());
+                            id = int.Parse(line.Replace("id:", "").Trim());
                         }
-                        else if (text.StartsWith("data:") && id != -1)
+                        else if (line.StartsWith("data:") && id != -1)
                         {
-                            DeserializeJsonEvents(text.Replace("data:", "").Trim(), id);
+                            DeserializeJsonEvents(line.Replace("data:", "").Trim(), id);
                         }
                     }
 
@@ -463,10 +463,10 @@ namespace midaLio
                             // Sorting on Attr == 2 descending puts effect-list entries first, so
                             // EffectListChanged fires before EffectChanged in the same batch.
                             // OrderBy is stable, so the rest keep their order.
-                            AttributeEvent[] array = (from x in events.Cast<AttributeEvent>()
-                                                      orderby x.Attr == 2 descending
-                                                      select x).ToArray();
-                            foreach (AttributeEvent e in array)
+                            AttributeEvent[] sortedEvents = (from x in events.Cast<AttributeEvent>()
+                                                             orderby x.Attr == 2 descending
+                                                             select x).ToArray();
+                            foreach (AttributeEvent e in sortedEvents)
                             {
                                 switch (e.Attr)
                                 {
