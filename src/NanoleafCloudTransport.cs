@@ -132,7 +132,7 @@ namespace midaLio
                     // network call.
                     if (this.accessToken == null)
                     {
-                        this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Access token has not been retrieved.", Array.Empty<object>());
+                        this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Access token has not been retrieved.");
                         return null;
                     }
 
@@ -147,7 +147,7 @@ namespace midaLio
                 var response = await client.PostAsync(CloudUrl(url), content).ConfigureAwait(continueOnCapturedContext: false);
                 if (response == null)
                 {
-                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Server is unreachable", Array.Empty<object>());
+                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Server is unreachable");
                     return null;
                 }
 
@@ -155,7 +155,7 @@ namespace midaLio
                 // of that reply is never read.
                 if (!response.IsSuccessStatusCode)
                 {
-                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Response Code \"{0}\" for request \"{1}\"", new object[2] { response.StatusCode, url });
+                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "Response Code \"{0}\" for request \"{1}\"", response.StatusCode, url);
                     return null;
                 }
 
@@ -166,7 +166,7 @@ namespace midaLio
             {
                 // Network, TLS and timeout failures all end here as a logged null, so callers see
                 // the same failure value for every cause.
-                this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "{0} - {1}", new object[2] { ex.Message, ex.StackTrace });
+                this.GetLogger()?.Invoke("NanoleafCloudTransport", "PostRequestAsync", "{0} - {1}", ex.Message, ex.StackTrace);
                 return null;
             }
         }
@@ -190,12 +190,12 @@ namespace midaLio
                 }
                 else
                 {
-                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetToken", "Token could not be retrieved.", Array.Empty<object>());
+                    this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetToken", "Token could not be retrieved.");
                 }
             }
             catch (Exception ex)
             {
-                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetToken", "{0} - {1}", new object[2] { ex.Message, ex.StackTrace });
+                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetToken", "{0} - {1}", ex.Message, ex.StackTrace);
             }
         }
 
@@ -218,7 +218,7 @@ namespace midaLio
                     // a failed request gives.
                     if (sync.Payload.Devices.Length == 0)
                     {
-                        this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "No devices found for the given Nanoleaf account.", Array.Empty<object>());
+                        this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "No devices found for the given Nanoleaf account.");
                         return null;
                     }
 
@@ -244,12 +244,12 @@ namespace midaLio
 
                 // Reached when PostRequestAsync returned null, whether for a missing token, a bad
                 // status or a network error.
-                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "Devices could not be retrieved for the given Nanoleaf account.", Array.Empty<object>());
+                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "Devices could not be retrieved for the given Nanoleaf account.");
                 return null;
             }
             catch (Exception ex)
             {
-                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "{0} - {1}", new object[2] { ex.Message, ex.StackTrace });
+                this.GetLogger()?.Invoke("NanoleafCloudTransport", "GetLocalConnections", "{0} - {1}", ex.Message, ex.StackTrace);
                 return null;
             }
         }
