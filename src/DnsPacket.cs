@@ -103,7 +103,7 @@ namespace midaLio
                 List<byte> recordData = new List<byte>();
                 if (record is OptRecord options)
                 {
-                    foreach (EdnsOption option in options.Records)
+                    foreach (EdnsOption option in options.Options)
                     {
                         WriteUShort(recordData, option.Code);
                         WriteUShort(recordData, option.Data.Length);

@@ -398,7 +398,7 @@ namespace midaLio
             data[1] = 0x7C;
             System.Array.Copy(MdnsServer.macAddress, 0, data, 2, 6);
             // The payload is wrapped as option code 4 inside an OptRecord built with a null name.
-            options.Records.Add(new EdnsOption(4, data));
+            options.Options.Add(new EdnsOption(4, data));
             packet.AdditionalRecords.Add(options);
 
             return packet;

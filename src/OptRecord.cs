@@ -4,7 +4,7 @@ namespace midaLio
 {
 	internal sealed class OptRecord : DnsRecord
 	{
-		public List<EdnsOption> Records = new List<EdnsOption>();
+		public List<EdnsOption> Options = new List<EdnsOption>();
 
 		public OptRecord(byte[] name)
 			: base(name)
